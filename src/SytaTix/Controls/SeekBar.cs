@@ -311,7 +311,7 @@ public sealed class SeekBar : Control
         return Math.Clamp(value, 0, _duration);
     }
 
-    private float ScalePixels(float value) => value * DeviceDpi / 96f;
+    private float ScalePixels(float value) => value * this.DeviceDpi / 96f;
 
     private void GetTrackBounds(out float left, out float right, out float centerY)
     {

@@ -27,6 +27,7 @@ public sealed class MpvPlayer : IDisposable
     {
         private const string Library = "SytaTix.libmpv";
 
+#if NET
         static Native() => NativeLibrary.SetDllImportResolver(typeof(MpvPlayer).Assembly, Resolve);
         private static nint Resolve(string name, System.Reflection.Assembly assembly, DllImportSearchPath? searchPath)
         {
@@ -34,6 +35,7 @@ public sealed class MpvPlayer : IDisposable
             return NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "libmpv-2.dll"), assembly,
                 DllImportSearchPath.SafeDirectories | DllImportSearchPath.UseDllDirectoryForDependencies);
         }
+#endif
 
         [DllImport(Library, EntryPoint = "mpv_create", CallingConvention = CallingConvention.Cdecl)] internal static extern nint mpv_create();
         [DllImport(Library, EntryPoint = "mpv_terminate_destroy", CallingConvention = CallingConvention.Cdecl)] internal static extern void mpv_terminate_destroy(nint handle);
@@ -251,7 +253,7 @@ public sealed class MpvPlayer : IDisposable
         QueueResponsiveSeek(_ => seconds);
     }
 
-    public void EndResponsiveSeek(bool discardPending = false)
+    public void EndResponsiveSeek(bool cancelPending = false)
     {
         lock (_lifetimeGate)
         {
@@ -259,7 +261,7 @@ public sealed class MpvPlayer : IDisposable
             lock (_responsiveGate)
             {
                 _responsiveAnchor = null;
-                if (discardPending)
+                if (cancelPending)
                 {
                     _responsiveTarget = null;
                     _responsiveOperationQueued = false;

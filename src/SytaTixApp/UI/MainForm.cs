@@ -290,7 +290,7 @@ public sealed class MainForm : Form, IMessageFilter
                     SetFullScreen(false);
                 }
                 return true;
-            case Keys.OemComma:
+            case Keys.Oemcomma:
                 RunPlayerAction(player => player.StepFrame(-1));
                 return true;
             case Keys.OemPeriod:
@@ -325,8 +325,16 @@ public sealed class MainForm : Form, IMessageFilter
 
     private bool IsOwnForegroundWindow()
     {
-        nint foreground = GetForegroundWindow();
-        return foreground == Handle || (foreground != IntPtr.Zero && GetAncestor(foreground, 2) == Handle); // 2 = GA_ROOT
+        try
+        {
+            nint foreground = GetForegroundWindow();
+            return foreground == Handle || (foreground != IntPtr.Zero && GetAncestor(foreground, 2) == Handle); // 2 = GA_ROOT
+        }
+        catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException)
+        {
+            // Without user32 the foreground window is the active form.
+            return ActiveForm == this;
+        }
     }
 
     protected override void OnDeactivate(EventArgs e)
@@ -966,7 +974,7 @@ public sealed class MainForm : Form, IMessageFilter
 
     private void UpdateMuteIcon(bool muted)
     {
-        _muteButton.Icon = muted ? PlayerButtonIcon.Muted : PlayerButtonIcon.Speaker;
+        _muteButton.Icon = muted ? PlayerButtonIcon.MutedSpeaker : PlayerButtonIcon.Speaker;
         string toolTip = (_snapshot?.IsMuted ?? false) ? "ミュートを解除 (M)" : "ミュート (M)";
         _muteButton.AccessibleName = toolTip;
         _toolTip.SetToolTip(_muteButton, toolTip);
@@ -1130,7 +1138,7 @@ public sealed class MainForm : Form, IMessageFilter
         _timeLabel.ForeColor = _seekBar.IsSeeking ? AccentColor : TextColor;
     }
 
-    private static string FormatTime(double seconds)
+    internal static string FormatTime(double seconds)
     {
         if (!double.IsFinite(seconds) || seconds < 0)
         {
@@ -1223,18 +1231,20 @@ public sealed class MainForm : Form, IMessageFilter
         }
     }
 
-    private float LogicalPixels(float value) => value * DeviceDpi / 96F;
+    private float LogicalPixels(float value) => value * this.DeviceDpi / 96F;
 
+#if NET
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
         ApplyDpiLayout();
         HideThumbnail();
     }
+#endif
 
     private void ApplyDpiLayout()
     {
-        int targetDpi = DeviceDpi;
+        int targetDpi = this.DeviceDpi;
         float ratio = (float)targetDpi / _layoutDpi;
         if (Math.Abs(ratio - 1F) > 0.001F)
         {
