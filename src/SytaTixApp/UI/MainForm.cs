@@ -48,6 +48,7 @@ public sealed class MainForm : Form, IMessageFilter
     private readonly Func<bool>? _thumbnailEnvironment;
     private Keys? _heldSeekKey;
     private bool _heldSeekHadRepeat;
+    private readonly HashSet<Keys> _keysDown = [];
 
     private readonly TableLayoutPanel _layout = new();
     private readonly Panel _header = new();
@@ -196,6 +197,9 @@ public sealed class MainForm : Form, IMessageFilter
         {
             HideThumbnail();
         }
+        // Mono marks every key-down as previously down; a key-down repeats only while its key is held.
+        bool keyHeld = message.Msg is 0x100 or 0x104 && !_keysDown.Add((Keys)(long)message.WParam);
+        if (message.Msg is 0x101 or 0x105) _keysDown.Remove((Keys)(long)message.WParam);
         if (message.Msg == 0x20a)
         {
             long raw = (long)message.LParam;
@@ -227,7 +231,7 @@ public sealed class MainForm : Form, IMessageFilter
 
         Keys key = (Keys)(long)message.WParam;
         Keys modifiers = ModifierKeys;
-        bool repeat = ((long)message.LParam & 0x4000_0000) != 0;
+        bool repeat = ((long)message.LParam & 0x4000_0000) != 0 && keyHeld;
         if ((modifiers & Keys.Alt) != 0)
         {
             return false;
@@ -340,6 +344,7 @@ public sealed class MainForm : Form, IMessageFilter
     protected override void OnDeactivate(EventArgs e)
     {
         _heldSeekKey = null;
+        _keysDown.Clear();
         _scrubTarget = null;
         _scrubActive = false;
         _lastScrubSubmitted = null;
@@ -1404,11 +1409,19 @@ public sealed class MainForm : Form, IMessageFilter
                     "ライセンス情報", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            try
             {
-                FileName = licenses,
-                UseShellExecute = true,
-            });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                {
+                    FileName = licenses,
+                    UseShellExecute = true,
+                });
+            }
+            catch (Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono cannot shell-execute a folder; the desktop's opener can.
+                System.Diagnostics.Process.Start("xdg-open", $"\"{licenses}\"");
+            }
         }
         catch (Exception error)
         {
