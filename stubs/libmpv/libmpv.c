@@ -4,10 +4,13 @@
  * Only what the newer Windows build accepts and 0.35 refuses is bridged:
  * the options input-cursor-passthrough and drag-and-drop, gpu-api=d3d11 (OpenGL
  * through Mesa here), frame-step's count and flags, and screenshot-raw's bgra format.
+ * Like the Windows window, the engine's embedded window stays beneath the player's own controls.
  */
 #include <dlfcn.h>
 #include <stdint.h>
 #include <string.h>
+#include <X11/Xlib.h>
+#include <X11/Xutil.h>
 #include <mpv/client.h>
 
 static void *engine;
@@ -32,7 +35,6 @@ mpv_handle *mpv_create(void)
 int mpv_initialize(mpv_handle *ctx) { return ENGINE(mpv_initialize)(ctx); }
 void mpv_terminate_destroy(mpv_handle *ctx) { ENGINE(mpv_terminate_destroy)(ctx); }
 int mpv_observe_property(mpv_handle *ctx, uint64_t reply_userdata, const char *name, mpv_format format) { return ENGINE(mpv_observe_property)(ctx, reply_userdata, name, format); }
-mpv_event *mpv_wait_event(mpv_handle *ctx, double timeout) { return ENGINE(mpv_wait_event)(ctx, timeout); }
 void mpv_wakeup(mpv_handle *ctx) { ENGINE(mpv_wakeup)(ctx); }
 int mpv_set_property(mpv_handle *ctx, const char *name, mpv_format format, void *data) { return ENGINE(mpv_set_property)(ctx, name, format, data); }
 int mpv_get_property(mpv_handle *ctx, const char *name, mpv_format format, void *data) { return ENGINE(mpv_get_property)(ctx, name, format, data); }
@@ -97,4 +99,38 @@ int mpv_command_ret(mpv_handle *ctx, const char **args, mpv_node *result)
         return error;
     }
     return ENGINE(mpv_command_ret)(ctx, args, result);
+}
+
+/* Windows creates a new child window beneath its siblings; X11 puts it on top, over the player's controls. */
+static void lower_engine_window(mpv_handle *ctx)
+{
+    int64_t parent = 0;
+    Display *display;
+    if (ENGINE(mpv_get_property)(ctx, "wid", MPV_FORMAT_INT64, &parent) < 0 || parent <= 0 || !(display = XOpenDisplay(NULL)))
+        return;
+    Window root, owner, *children = NULL;
+    unsigned int count = 0;
+    if (XQueryTree(display, (Window)parent, &root, &owner, &children, &count))
+    {
+        for (unsigned int i = 0; i < count; i++)
+        {
+            XClassHint hint = { 0 };
+            if (!XGetClassHint(display, children[i], &hint))
+                continue;
+            if (is(hint.res_class, "mpv"))
+                XLowerWindow(display, children[i]);
+            XFree(hint.res_name);
+            XFree(hint.res_class);
+        }
+        XFree(children);
+    }
+    XCloseDisplay(display);
+}
+
+mpv_event *mpv_wait_event(mpv_handle *ctx, double timeout)
+{
+    mpv_event *event = ENGINE(mpv_wait_event)(ctx, timeout);
+    if (event->event_id == MPV_EVENT_VIDEO_RECONFIG)
+        lower_engine_window(ctx);
+    return event;
 }
