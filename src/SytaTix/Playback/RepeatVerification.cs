@@ -69,8 +69,9 @@ namespace SytaTix.Verification
                 // preference changes, and the new boundary loops again.
                 player.LoadFile(video);
                 await Task.Delay(300);
+                await WaitAsync(s => s.IsLoaded && s.Duration > 3, player);
                 player.SeekAbsolute(player.GetSnapshot().Duration - 0.5);
-                await Task.Delay(200);
+                await WaitAsync(s => s.Position > s.Duration - 1, player);
                 await WaitAsync(s => !s.IsPaused && s.Position < 2, player);
                 checks.Add("ON remains effective after loading another file");
                 player.SetRepeat(false);
