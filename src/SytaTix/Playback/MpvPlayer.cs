@@ -25,7 +25,7 @@ public sealed class MpvPlayer : IDisposable
 
     private static class Native
     {
-        private const string Library = "SytaTix.libmpv";
+        private const string Library = "libmpv-2.dll";
 
 #if NET
         static Native() => NativeLibrary.SetDllImportResolver(typeof(MpvPlayer).Assembly, Resolve);
