@@ -25,15 +25,15 @@ internal static class LayoutVerification
             var controls = Descendants(form).Where(c => c.Visible).ToArray();
             var buttons = controls.OfType<Controls.PlayerButton>().ToArray();
             var topLevelControls = controls.Where(c => !IsContainedByAncestors(c)).ToArray();
-            var clipped = topLevelControls.Length == 0;
-            var textPuttingPressedContentOutsideCircle = buttons.All(b =>
+            var allTopLevelContained = topLevelControls.Length == 0;
+            var noFrameStepButtons = buttons.All(b =>
                 !(b.AccessibleName ?? "").Contains("フレーム"));
-            var floatingPlayButton = buttons.Single(b => b.Icon == Controls.PlayerButtonIcon.Play);
+            var playButton = buttons.Single(b => b.Icon == Controls.PlayerButtonIcon.Play);
             var scale = form.DeviceDpi / 96f;
-            var floatingControlUsesBasePlayerSize = floatingPlayButton.Width >= 30 * scale &&
-                floatingPlayButton.Height >= 30 * scale;
-            var passed = clipped && textPuttingPressedContentOutsideCircle && floatingControlUsesBasePlayerSize &&
-                string.IsNullOrEmpty(floatingPlayButton.Text);
+            var floatingControlUsesBasePlayerSize = playButton.Width >= 30 * scale &&
+                playButton.Height >= 30 * scale;
+            var passed = allTopLevelContained && noFrameStepButtons && floatingControlUsesBasePlayerSize &&
+                string.IsNullOrEmpty(playButton.Text);
             using var bitmap = new System.Drawing.Bitmap(form.Width, form.Height);
             form.DrawToBitmap(bitmap, new System.Drawing.Rectangle(System.Drawing.Point.Empty, form.Size));
             bitmap.Save(Path.Combine(directory, $"layout-{variant}.png"));
@@ -42,8 +42,8 @@ internal static class LayoutVerification
                 Variant = variant,
                 Dpi = form.DeviceDpi,
                 Passed = passed,
-                allTopLevelContained = clipped,
-                NoTextInButtons = textPuttingPressedContentOutsideCircle,
+                allTopLevelContained,
+                NoTextInButtons = noFrameStepButtons,
                 floatingControlUsesBasePlayerSize,
                 Form = new { Width = form.Width, Height = form.Height },
                 Client = new { Width = form.ClientSize.Width, Height = form.ClientSize.Height },
