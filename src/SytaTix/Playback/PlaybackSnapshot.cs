@@ -13,4 +13,4 @@ public sealed record PlaybackSnapshot(
     double Volume,
     bool IsMuted,
     string FileName,
-    string Error = null);
+    string? Error = null);
