@@ -257,14 +257,7 @@ public sealed class MainForm : Form, IMessageFilter
         if (key is Keys.Left or Keys.Right)
         {
             double seconds = (modifiers & Keys.Shift) != 0 ? 300d : ctrl ? 30d : 5d;
-            if (!repeat)
-            {
-                _heldSeekHadRepeat = false;
-            }
-            else
-            {
-                _heldSeekHadRepeat = true;
-            }
+            _heldSeekHadRepeat = repeat;
             _heldSeekKey = key;
             RunPlayerAction(player => player.SeekRelativeResponsive(key == Keys.Left ? -seconds : seconds));
             return true;
@@ -1225,7 +1218,6 @@ public sealed class MainForm : Form, IMessageFilter
                 WindowState = _windowedState;
                 _header.Visible = true;
                 _layout.RowStyles[0].Height = LogicalPixels(62F);
-                _layout.RowStyles[3].Height = LogicalPixels(28F);
                 _layout.RowStyles[3].Height = LogicalPixels(28F);
             }
             _isFullScreen = enabled;
