@@ -595,7 +595,7 @@ public sealed class MpvPlayer : IDisposable
     }
     private void Observe(string name, Format format) => Check(Native.mpv_observe_property(_handle, 0, name, format), "状態監視 " + name);
     private void SetFlag(string name, bool value) { int number = value ? 1 : 0; Check(Native.mpv_set_property_flag(_handle, name, Format.Flag, ref number), name); }
-    private void SetDouble(string name, double value) { double number = value; Check(Native.mpv_set_property_double(_handle, name, Format.Double, ref number), name); }
+    private void SetDouble(string name, double value) => Check(Native.mpv_set_property_double(_handle, name, Format.Double, ref value), name);
     private bool ReadFlag(string name, bool fallback) { int value = 0; return Native.mpv_get_property_flag(_handle, name, Format.Flag, ref value) < 0 ? fallback : value != 0; }
     private double ReadDouble(string name, double fallback) { double value = 0; return Native.mpv_get_property_double(_handle, name, Format.Double, ref value) < 0 || !double.IsFinite(value) ? fallback : value; }
     private string ReadString(string name)
