@@ -14,7 +14,7 @@ internal static class LayoutVerification
 
         foreach (var variant in new[] { "minimum", "default", "large" })
         {
-            using var form = new MainForm((string?)null) { IsLayoutVerification = true, ShowInTaskbar = false, StartPosition = System.Windows.Forms.FormStartPosition.Manual, Location = new System.Drawing.Point(-32000, -32000) };
+            using var form = new MainForm(null) { IsLayoutVerification = true, ShowInTaskbar = false, StartPosition = System.Windows.Forms.FormStartPosition.Manual, Location = new System.Drawing.Point(-32000, -32000) };
             form.Show();
             System.Windows.Forms.Application.DoEvents();
             if (variant == "minimum") form.Size = form.MinimumSize;

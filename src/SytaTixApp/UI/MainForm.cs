@@ -123,7 +123,7 @@ public sealed class MainForm : Form, IMessageFilter
     }
 
     internal MainForm(Func<double, CancellationToken, Task<Bitmap?>> thumbnailLoader,
-        Func<bool> thumbnailEnvironment) : this((string?)null)
+        Func<bool> thumbnailEnvironment) : this(null)
     {
         _thumbnailLoader = thumbnailLoader;
         _thumbnailEnvironment = thumbnailEnvironment;
